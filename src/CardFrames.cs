@@ -24,7 +24,7 @@ internal static class CardFrames
     /// Layers are found by name and switched on or off, so calling Init again on a card neither
     /// duplicates nor leaves stale art.
     /// </summary>
-    [HarmonyPostfix] private static void SetFrame(Relic __0, Image ___card, TextMeshProUGUI ___title,
+    [HarmonyPostfix] private static void SetFrame(UICardRelic __instance, Relic __0, Image ___card, TextMeshProUGUI ___title,
         TextMeshProUGUI ___description)
     {
         if (!___card) return;
@@ -50,6 +50,8 @@ internal static class CardFrames
         }
         SetRibbon(text, cursed);
         SetDescriptionPadding(face, ___description, cursed);
+        var button = __instance.GetCardButton();
+        RelicCardInteraction.SetUp(button, ___card, ___card.sprite, button.spriteState.highlightedSprite, button.spriteState.pressedSprite, cursed);
     }
 
     private static void SetDescriptionPadding(RectTransform face, TextMeshProUGUI description, bool cursed)
