@@ -37,6 +37,7 @@ namespace UnityEngine
 
         public static void Destroy(Object o)
         {
+            if (!o) return;
             if (o is GameObject gameObject) gameObject.Remove();
             else if (o is Component component && component is not Transform)
             {
@@ -45,7 +46,7 @@ namespace UnityEngine
                 component.gameObject.components.Remove(component);
                 component.destroyed = true;
             }
-            else if (o is not null) o.destroyed = true;
+            else o.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object target) { }
