@@ -23,7 +23,6 @@ public sealed class Host : IDisposable
     public OverlayManager Overlay { get; }
     public AlertManager Alerts { get; }
     public GameDataManager Data { get; }
-    public GamepadManager Gamepad { get; }
     public EventSystem Events { get; }
     public Keyboard Keyboard { get; } = new();
 
@@ -41,7 +40,7 @@ public sealed class Host : IDisposable
         Overlay = game.AddComponent<OverlayManager>();
         Alerts = game.AddComponent<AlertManager>();
         Data = game.AddComponent<GameDataManager>();
-        Gamepad = game.AddComponent<GamepadManager>();
+        game.AddComponent<GamepadManager>();
         game.AddComponent<CombatManager>();
         Events = game.AddComponent<EventSystem>();
         Keyboard.current = Keyboard;

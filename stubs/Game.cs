@@ -33,9 +33,8 @@ namespace SuperFantasyKingdom
     {
         public static event Action OnGameInit;
         public static event Action<GameState> BeforeStateChange;
-        public static GameState State { get; private set; }
         public static void InitGame() => OnGameInit?.Invoke();
-        public static void ChangeState(GameState state) { BeforeStateChange?.Invoke(state); State = state; }
+        public static void ChangeState(GameState state) => BeforeStateChange?.Invoke(state);
     }
 
     public class GameDataManager : Manager<GameDataManager>
@@ -65,10 +64,10 @@ namespace SuperFantasyKingdom
     public class ResourceManager : Manager<ResourceManager>
     {
         private int coins;
-        public event Action<ResourceType> Changed;
         public int GetCoins() => coins;
         public void AddToCoins(int amount) => coins += amount;
-        public void ResourceAmountChanged(ResourceType type) => Changed?.Invoke(type);
+        /// <summary>Where the game redraws its resource bar; the stand-in has none.</summary>
+        public void ResourceAmountChanged(ResourceType type) { }
     }
 
     /// <summary>Day, then evening from sunset, then night from midnight, then the next day's morning.</summary>
@@ -503,7 +502,6 @@ namespace SuperFantasyKingdom.UI
         private readonly List<string> m_Choices = new();
         public void Open(Func<Relic> getRelic) { m_GetRelicCallback = getRelic; gameObject.SetActive(true); GenerateRelics(true); }
         public void Reroll() => GenerateRelics(true);
-        public void Close() => gameObject.SetActive(false);
 
         /// <summary>Draws three fresh choices when reroll is true, then shows a card for each choice.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
