@@ -91,13 +91,14 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => Subtree().Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>()).ToArray();
 
         internal IEnumerable<GameObject> Subtree() => transform.children.SelectMany(child => child.gameObject.Subtree()).Prepend(this);
+        private IEnumerable<Behaviour> Behaviours() => Subtree().SelectMany(o => o.components).OfType<Behaviour>();
 
         public void SetActive(bool value)
         {
             if (value == activeSelf) return;
-            var before = Subtree().SelectMany(o => o.components).OfType<Behaviour>().Where(b => b.isActiveAndEnabled).ToList();
+            var before = Behaviours().Where(b => b.isActiveAndEnabled).ToList();
             activeSelf = value;
-            foreach (var behaviour in Subtree().SelectMany(o => o.components).OfType<Behaviour>())
+            foreach (var behaviour in Behaviours())
                 if (behaviour.isActiveAndEnabled != before.Contains(behaviour))
                     behaviour.Send(behaviour.isActiveAndEnabled ? "OnEnable" : "OnDisable");
         }
@@ -118,7 +119,7 @@ namespace UnityEngine
 
         internal void Remove()
         {
-            foreach (var behaviour in Subtree().SelectMany(o => o.components).OfType<Behaviour>().ToList())
+            foreach (var behaviour in Behaviours().ToList())
             {
                 if (behaviour.isActiveAndEnabled) behaviour.Send("OnDisable");
                 behaviour.Send("OnDestroy");
