@@ -97,11 +97,7 @@ public class JobTests : PluginTest
         Start(chance: 100);
         var offer = Host.OpenChest<Clickable.DropBossChest>().Select(Id).ToArray();
         Assert.Single(offer, RewardIntegration.IsCursed);
-        var run = Host.Data.RunID;
-        Host.Dispose();
-        Host = new Host(Folder);
-        Host.Data.RunID = run;
-        Start(chance: 0);
+        Restart(chance: 0);
         Assert.Equal(offer, Host.OpenChest<Clickable.DropBossChest>().Select(Id));
     }
 

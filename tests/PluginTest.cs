@@ -28,6 +28,16 @@ public abstract class PluginTest : IDisposable
         foreach (var id in relics) Host.Relics.AddRelic(id);
     }
 
+    /// <summary>Unloads the plug-in and the game, then starts both again in the same run, as a new session does.</summary>
+    protected void Restart(int chance)
+    {
+        var run = Host.Data.RunID;
+        Host.Dispose();
+        Host = new Host(Folder);
+        Host.Data.RunID = run;
+        Start(chance);
+    }
+
     protected UnitBase Unit() => Host.Units.Spawn("Knight", 10, 100, 20);
 
     protected Health Monster(float health = 1000)

@@ -119,11 +119,7 @@ public class RuleTests : PluginTest
         foreach (var (storedKey, row) in new[] { (key + "/other", Ordinary), (key, new[] { "GreenHouse", "Whetstone", "Nowhere" }) })
         {
             File.WriteAllText(file, Newtonsoft.Json.JsonConvert.SerializeObject(new { Key = storedKey, Roll = 1, Choices = row }));
-            var run = Host.Data.RunID;
-            Host.Dispose();
-            Host = new Host(Folder);
-            Host.Data.RunID = run;
-            Start(chance: 100);
+            Restart(chance: 100);
             Assert.Single(Host.OpenChest<Clickable.DropBossChest>(), card => RewardIntegration.IsCursed(Id(card)));
         }
     }
