@@ -70,19 +70,19 @@ internal static class BurnHooks
     private static void AfterStack(BurnStatus __instance, float __state, StatusScriptableObject newStatus, float modifier,
         Stats stats)
     {
-        bool present = Sources.TryGetValue(__instance, out Contribution burn);
+        bool present = Sources.TryGetValue(__instance, out Contribution contribution);
         // Burns never touched by a player refresh keep their vanilla behaviour and get no entry.
         if (!playerRefresh && !present) return;
         if (playerRefresh && __instance.duration > 0 && newStatus.GetDuration() > 0) Extend(__instance);
-        burn ??= Sources.GetOrCreateValue(__instance);
+        contribution ??= Sources.GetOrCreateValue(__instance);
         float added = newStatus.GetAmount() * modifier;
         float playerShare = playerRefresh ? 1 : 0;
         // When amounts add up, the share is weighted by amount: 10 player Burn plus 10 other Burn
         // gives 0.5.
         if (stats is MonsterStats && CombatManager.Instance.CanBurnStack() && __instance.amount > 0)
-            burn.Share = Mathf.Clamp01((__state * burn.Share + added * playerShare) / __instance.amount);
+            contribution.Share = Mathf.Clamp01((__state * contribution.Share + added * playerShare) / __instance.amount);
         else if (added > __state)
-            burn.Share = playerShare;
+            contribution.Share = playerShare;
     }
 
     /// <summary>
@@ -112,5 +112,5 @@ internal static class BurnHooks
     /// A share of 1 gives 70% damage and 0.5 gives 85%; Burns with no entry are unchanged.
     /// </summary>
     private static float TickDamage(float damage, BurnStatus burn)
-        => Sources.TryGetValue(burn, out Contribution source) ? damage * (1 - 0.30f * source.Share) : damage;
+        => Sources.TryGetValue(burn, out Contribution contribution) ? damage * (1 - 0.30f * contribution.Share) : damage;
 }

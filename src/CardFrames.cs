@@ -30,7 +30,7 @@ internal static class CardFrames
         if (!___card) return;
         RectTransform face = ___card.rectTransform;
         var artField = face.Find("BG") as RectTransform;
-        var text = ___title ? ___title.transform.parent as RectTransform : null;
+        var banner = ___title ? ___title.transform.parent as RectTransform : null;
         bool cursed = RewardIntegration.IsCursed(__0.GetIdentifier());
         if (cursed)
         {
@@ -48,7 +48,7 @@ internal static class CardFrames
             HideLayer(face, SigilName);
             HideLayer(artField, FieldName);
         }
-        SetRibbon(text, cursed);
+        SetRibbon(banner, cursed);
         SetDescriptionPadding(face, ___description, cursed);
         var button = __instance.GetCardButton();
         RelicCardInteraction.SetUp(button, ___card, ___card.sprite, button.spriteState.highlightedSprite, button.spriteState.pressedSprite, cursed);
@@ -101,12 +101,12 @@ internal static class CardFrames
         // were first set.
         if (existing) { existing.gameObject.SetActive(true); return existing.GetComponent<Image>(); }
         var child = new GameObject(name, typeof(RectTransform), typeof(Image));
-        var row = (RectTransform)child.transform;
-        row.SetParent(parent, false);
-        row.anchorMin = from;
-        row.anchorMax = to;
+        var rect = (RectTransform)child.transform;
+        rect.SetParent(parent, false);
+        rect.anchorMin = from;
+        rect.anchorMax = to;
         // Zero offsets make the layer fill exactly the area between its anchors.
-        row.offsetMin = row.offsetMax = Vector2.zero;
+        rect.offsetMin = rect.offsetMax = Vector2.zero;
         var image = child.GetComponent<Image>();
         image.sprite = sprite;
         // Decorative layers must not catch clicks meant for the card.

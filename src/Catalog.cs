@@ -58,19 +58,19 @@ internal static class Catalog
         if (__instance.IsLoaded()) Register(__instance);
     }
 
-    private static void Register(AddressablesManager __instance)
+    private static void Register(AddressablesManager manager)
     {
         // Registers once per manager; a new manager clears the old prototypes and builds fresh
         // ones.
-        if (registered == __instance) return;
-        registered = __instance;
+        if (registered == manager) return;
+        registered = manager;
         Prototypes.Clear();
-        var template = __instance.GetRelic("GreenHouse") ?? __instance.GetRelic("BetterBerries");
+        var template = manager.GetRelic("GreenHouse") ?? manager.GetRelic("BetterBerries");
         if (!template) throw new InvalidOperationException("Missing base relic prefab.");
         foreach (string id in Ids)
         {
             // An id the game already knows is left to the game and gets no prototype.
-            if (__instance.GetAllRelics().ContainsKey(id)) continue;
+            if (manager.GetAllRelics().ContainsKey(id)) continue;
             Relic prototype = UnityEngine.Object.Instantiate(template);
             // The prototype stays inactive and outlives scene loads; spawned copies are switched
             // on in ShowInstance.

@@ -61,15 +61,15 @@ internal static class Night
             var coins = ResourceManager.Instance.GetCoins(); crown = coins <= 5 ? .25f : -.1f;
             lines = coins + (coins == 1 ? " coin" : " coins") + " at dusk. Unit Power " + (crown > 0 ? "+25%" : "−10%") + " tonight.";
         }
-        var fortress = WallManager.Instance;
+        var manager = WallManager.Instance;
         // The Max > 0 check keeps SetWallCapacity and the later restore in End away from a wall
         // with no capacity.
-        if (fortress && fortress.HasWall() && Max(fortress) > 0)
+        if (manager && manager.HasWall() && Max(manager) > 0)
         {
             bell = Catalog.Held("calsatro_CR_LastWatch"); rampart = Catalog.Held("calsatro_CR_GildedRampart");
             if (bell || rampart)
             {
-                wall = fortress;
+                wall = manager;
                 // The bell alone gives 0.8 and the rampart alone gives 1.25; both together give
                 // 0.8 × 1.25 = 1, which leaves capacity unchanged.
                 wallScale = (bell ? .8f : 1) * (rampart ? 1.25f : 1);

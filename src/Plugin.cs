@@ -36,16 +36,16 @@ public sealed class Plugin : BaseUnityPlugin
         // string[], so a changed companion API is skipped instead of failing.
         if (Chainloader.PluginInfos.TryGetValue("sfk.weeklycontracts", out var weekly))
         {
-            var ns = weekly.Instance.GetType().Assembly;
-            var kingdom = ns.GetType("WeeklyContracts.Kingdom");
+            var assembly = weekly.Instance.GetType().Assembly;
+            var kingdom = assembly.GetType("WeeklyContracts.Kingdom");
             var choices = kingdom == null ? null : AccessTools.Method(kingdom, "Choices", System.Type.EmptyTypes);
             if (choices?.ReturnType == typeof(string[]))
                 patches.Patch(choices, postfix: new HarmonyMethod(typeof(Rewards), nameof(Rewards.Weekly)));
         }
         if (Chainloader.PluginInfos.TryGetValue("calsatro.holdtheline", out var holdTheLine))
         {
-            var ns = holdTheLine.Instance.GetType().Assembly;
-            var rewards = ns.GetType("HoldTheLine.RelicRewards");
+            var assembly = holdTheLine.Instance.GetType().Assembly;
+            var rewards = assembly.GetType("HoldTheLine.RelicRewards");
             // Draw is matched by name alone, then accepted only if it returns string[] and takes
             // exactly one parameter.
             var draw = rewards == null ? null : AccessTools.Method(rewards, "Draw", null, null);

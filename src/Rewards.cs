@@ -105,12 +105,12 @@ namespace CursedRelics
 			if (!Plugin.Paid.Value)
 				return;
 
-			var weeks = Traverse.Create(__0);
-			if (!(weeks.Property("Unclaimed").GetValue() is System.Collections.IEnumerable old))
+			var wager = Traverse.Create(__0);
+			if (!(wager.Property("Unclaimed").GetValue() is System.Collections.IEnumerable unclaimed))
 				return;
 
 			var reserved = new HashSet<string>();
-			foreach (var item in old)
+			foreach (var item in unclaimed)
 			{
 				var choices = Traverse.Create(item).Property("Choices").GetValue<string[]>();
 				// If any unclaimed entry lacks choices, the wager keeps the original offer rather
@@ -120,7 +120,7 @@ namespace CursedRelics
 				reserved.UnionWith(choices);
 			}
 
-			var key = weeks.Property("Run").GetValue<string>() + "/wager/" + weeks.Property("Day").GetValue<int>();
+			var key = wager.Property("Run").GetValue<string>() + "/wager/" + wager.Property("Day").GetValue<int>();
 			__result = Mix(__result, key, reserved);
 		}
 
@@ -205,12 +205,12 @@ namespace CursedRelics
 					Directory.CreateDirectory(Path.GetDirectoryName(path));
 					// Writing to a unique temporary file and then replacing the target keeps a
 					// partly written checkpoint from ever being read.
-					var next = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
-					File.WriteAllText(next, JsonConvert.SerializeObject(new Offer { Key = visit.Key, Roll = visit.Roll, Choices = stored }));
+					var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+					File.WriteAllText(temporary, JsonConvert.SerializeObject(new Offer { Key = visit.Key, Roll = visit.Roll, Choices = stored }));
 					if (File.Exists(path))
-						File.Replace(next, path, null);
+						File.Replace(temporary, path, null);
 					else
-						File.Move(next, path);
+						File.Move(temporary, path);
 				}
 			}
 			catch (Exception error) when (error is IOException || error is UnauthorizedAccessException || error is JsonException)
