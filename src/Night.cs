@@ -49,13 +49,13 @@ internal static class Night
     {
         if (day == currentDay) return;
         End(); day = currentDay;
-        glass = Catalog.Held("calsatro_CR_GlassCrown");
-        hourglass = Catalog.Held("calsatro_CR_HourglassOfAsh");
-        ledger = Catalog.Held("calsatro_CR_FerrymansLedger");
-        Hollow = Catalog.Held("calsatro_CR_HollowBulwark");
-        Mercy = Catalog.Held("calsatro_CR_RedMercy");
-        var lines = (string?)null;
-        if (Catalog.Held("calsatro_CR_PaupersCrown"))
+        glass = Catalog.Held(Catalog.Glass);
+        hourglass = Catalog.Held(Catalog.Hourglass);
+        ledger = Catalog.Held(Catalog.Ledger);
+        Hollow = Catalog.Held(Catalog.Hollow);
+        Mercy = Catalog.Held(Catalog.Mercy);
+        string? lines = null;
+        if (Catalog.Held(Catalog.Crown))
         {
             // Example: 5 coins gives +0.25, while 6 coins gives -0.1.
             var coins = ResourceManager.Instance.GetCoins(); crown = coins <= 5 ? .25f : -.1f;
@@ -66,7 +66,7 @@ internal static class Night
         // with no capacity.
         if (manager && manager.HasWall() && Max(manager) > 0)
         {
-            bell = Catalog.Held("calsatro_CR_LastWatch"); rampart = Catalog.Held("calsatro_CR_GildedRampart");
+            bell = Catalog.Held(Catalog.Bell); rampart = Catalog.Held(Catalog.Rampart);
             if (bell || rampart)
             {
                 wall = manager;

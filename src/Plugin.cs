@@ -60,10 +60,11 @@ public sealed class Plugin : BaseUnityPlugin
     }
     private static void Morning(int _) => Night.End();
     /// <summary>
-    /// These raw state values end the night, and any other state leaves it running.
+    /// Victory, defeat, the title screen and the tutorial end the night, and any other state leaves
+    /// it running.
     /// </summary>
     private static void StateChange(GameState state)
-    { if ((int)state is 4 or 5 or 6 or 7) Night.End(); }
+    { if (state is GameState.VICTORY or GameState.DEFEAT or GameState.TITLE or GameState.TUTORIAL) Night.End(); }
     private void Update() { Night.Update(); Rewards.KeyboardFocus(); }
     private void OnDestroy()
     {
